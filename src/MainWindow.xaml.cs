@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Documents;
+using System.Windows.Media.Imaging;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using static System.Windows.MessageBoxButton;
@@ -232,6 +233,46 @@ public partial class MainWindow
             // it clears it.
             if (ReferenceEquals(pageLoad, load)) pageLoad = null;
         }
+    }
+
+    static (BitmapSource? Source, string Location) ReadPreview(MediaFile file)
+    {
+        // Videos, formats without a codec and unreadable files have no preview.
+        try { return (LoadBitmap(file.Path, 126), file.Path); }
+        catch (Exception error) when (MediaScanner.IsFileError(error) || error is NotSupportedException or FormatException) { return (null, file.Path); }
+    }
+
+    void EnlargePreview(MediaFile file, string location)
+    {
+        BitmapSource source;
+        try { source = LoadBitmap(location, 0); }
+        catch (Exception error) when (MediaScanner.IsFileError(error) || error is NotSupportedException or FormatException)
+        {
+            MessageBox.Show(this, error.Message, "Could not open preview");
+            return;
+        }
+        var window = new Window
+        {
+            Owner = this, Title = file.Name, Width = 900, Height = 640,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            Content = new Image { Source = source, Stretch = System.Windows.Media.Stretch.Uniform }
+        };
+        window.ShowDialog();
+    }
+
+    static BitmapSource LoadBitmap(string path, int width)
+    {
+        // OnLoad decodes the whole file before the stream closes, so no handle stays open, and the
+        // frozen bitmap may be used from any thread. A width of 0 keeps the full size.
+        using var stream = System.IO.File.OpenRead(path);
+        var image = new BitmapImage();
+        image.BeginInit();
+        image.CacheOption = BitmapCacheOption.OnLoad;
+        image.DecodePixelWidth = width;
+        image.StreamSource = stream;
+        image.EndInit();
+        image.Freeze();
+        return image;
     }
 
     void LinkFileColumns(GridView view)
