@@ -351,7 +351,7 @@ public partial class MainWindow
                 await RunMove(() => MoveJournal.Delete(rows), "Deleted");
             return;
         }
-        var destination = Path.Combine(root, "DupeHarbor Duplicates");
+        var destination = Path.Combine(root, MediaScanner.Harbor);
         if (MessageBox.Show(this, $"Move {extra:N0} extra copies to:\n{destination}\n\nEach group's selected copy stays in place. You can undo the move from this folder.", "Confirm duplicate move", OKCancel, Question) != MessageBoxResult.OK) return;
         await RunMove(() => MoveJournal.Move(root, rows), "Moved");
     }

@@ -13,7 +13,7 @@ static class MoveJournal
 
     internal static MoveResult Move(string root, (Match Match, MediaFile Keeper)[] selections)
     {
-        var harbor = Path.Combine(root, "DupeHarbor Duplicates");
+        var harbor = Path.Combine(root, MediaScanner.Harbor);
         var journalFolder = Path.Combine(root, JournalFolder);
         CheckPath(harbor);
         CheckPath(journalFolder);
@@ -97,7 +97,7 @@ static class MoveJournal
 
     internal static MoveResult Undo(string root)
     {
-        var harbor = Path.Combine(root, "DupeHarbor Duplicates");
+        var harbor = Path.Combine(root, MediaScanner.Harbor);
         CheckPath(harbor);
         // Without a harbor folder, nothing was ever moved, so there is nothing to restore.
         if (!Directory.Exists(harbor)) return new(0, []);
