@@ -174,9 +174,9 @@ static class MoveJournal
         return new(count, [.. failures]);
     }
 
-    static FileStream LockHarbor(string harbor)
+    static FileStream LockHarbor(string journalFolder)
     {
-        var path = Path.Combine(harbor, "batch.lock");
+        var path = Path.Combine(journalFolder, "batch.lock");
         CheckPath(path);
         return File.Open(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
     }
