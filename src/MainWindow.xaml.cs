@@ -104,7 +104,7 @@ public partial class MainWindow
         {
             var includePhotos = IncludePhotos.IsChecked == true;
             var includeVideos = IncludeVideos.IsChecked == true;
-            var activity = new System.Progress<ScanActivity>(update =>
+            var activity = new Progress<ScanActivity>(update =>
             {
                 // Progress callbacks can arrive after the scan ended or was cancelled; checking
                 // that this scan is still current and not cancelled keeps a late update from
